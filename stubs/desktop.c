@@ -2,7 +2,8 @@
  * Stand-in for the Windows desktop (libuser32.so, also as libkernel32/libadvapi32). Files in
  * $RALRERO_DESK: window "HWND PID EXE ELEVATED" (focused), keys (virtual keys held), admin (the agent
  * is elevated), typed (what the window got; Ctrl+V pastes the X clipboard, which Mono may take a
- * moment to own), next (takes the focus after an input). Hotkeys: X grabs, posted as Mono posts.
+ * moment to own), next (takes the focus after an input). Hotkeys: an X grab a connection, posted
+ * as Mono posts.
  */
 #include <X11/Xlib.h>
 #include <X11/keysym.h>
@@ -88,48 +89,48 @@ unsigned SendInput(unsigned n, INPUT *in, int size) {
   return n;
 }
 
-static Display *dpy;
-typedef struct { long hwnd, id, code, mask, lparam; } Key;
+typedef struct { Display *d; long hwnd, id, code, mask, lparam; } Key;
 static Key keys[16];
 static int nkeys, xerror;
+static Display *grabbing;
 static XErrorHandler mono_handler;
 
-static int on_error(Display *d, XErrorEvent *e) { return d == dpy ? xerror = e->error_code : mono_handler(d, e); }
+static int on_error(Display *d, XErrorEvent *e) { return d == grabbing ? xerror = e->error_code : mono_handler(d, e); }
 
 static void *hotkey_loop(void *arg) {
+  Key *k = arg;
   for (XEvent e;;) {
-    XNextEvent(dpy, &e);
-    for (int i = 0; i < nkeys; i++) {
-      if (e.type != KeyPress || keys[i].code != e.xkey.keycode || keys[i].mask != (e.xkey.state & 77)) continue; /* Shift Ctrl Alt Win */
-      XClientMessageEvent m = { ClientMessage, 0, 0, 0, keys[i].hwnd, XInternAtom(dpy, "_SWF_PostMessageAtom", 0), 32 };
-      m.data.l[0] = keys[i].hwnd; m.data.l[1] = 0x312; m.data.l[2] = keys[i].id; m.data.l[3] = keys[i].lparam;
-      XSendEvent(dpy, keys[i].hwnd, 0, 0, (XEvent *)&m);
-      XFlush(dpy);
-    }
+    XNextEvent(k->d, &e);
+    if (e.type != KeyPress || !k->hwnd || k->mask != (e.xkey.state & 77)) continue; /* Shift Ctrl Alt Win */
+    XClientMessageEvent m = { ClientMessage, 0, 0, 0, k->hwnd, XInternAtom(k->d, "_SWF_PostMessageAtom", 0), 32 };
+    m.data.l[0] = k->hwnd; m.data.l[1] = 0x312; m.data.l[2] = k->id; m.data.l[3] = k->lparam;
+    XSendEvent(k->d, k->hwnd, 0, 0, (XEvent *)&m);
+    XFlush(k->d);
   }
 }
 
 int RegisterHotKey(long hwnd, int id, unsigned mods, unsigned vk) {
   pthread_t t;
-  if (!dpy && (dpy = XOpenDisplay(NULL))) mono_handler = XSetErrorHandler(on_error), pthread_create(&t, NULL, hotkey_loop, NULL);
+  Display *d = XOpenDisplay(NULL);
   KeySym sym = vk - 'A' < 26 ? vk + 32 : vk - '0' < 10 ? vk : vk - 0x70 < 24 ? XK_F1 + vk - 0x70 : NoSymbol;
-  int code = dpy && sym != NoSymbol ? XKeysymToKeycode(dpy, sym) : 0;
+  int code = d && sym != NoSymbol ? XKeysymToKeycode(d, sym) : 0;
   unsigned mask = (mods & 1 ? Mod1Mask : 0) | (mods & 2 ? ControlMask : 0) | (mods & 4 ? ShiftMask : 0) | (mods & 8 ? Mod4Mask : 0);
   if (!code || nkeys == 16) return errno = 87, 0; /* ERROR_INVALID_PARAMETER */
-  xerror = 0;
-  XGrabKey(dpy, code, mask, DefaultRootWindow(dpy), 0, GrabModeAsync, GrabModeAsync);
-  XSync(dpy, 0);
-  if (xerror) return errno = 1409, 0; /* ERROR_HOTKEY_ALREADY_REGISTERED */
-  keys[nkeys++] = (Key){ hwnd, id, code, mask, (mods & 15) | vk << 16 };
-  return 1;
+  mono_handler = XSetErrorHandler(on_error);
+  grabbing = d; xerror = 0;
+  XGrabKey(d, code, mask, DefaultRootWindow(d), 0, GrabModeAsync, GrabModeAsync);
+  XSync(d, 0);
+  XSetErrorHandler(mono_handler);
+  if (xerror) return XCloseDisplay(d), errno = 1409, 0; /* ERROR_HOTKEY_ALREADY_REGISTERED */
+  keys[nkeys] = (Key){ d, hwnd, id, code, mask, (mods & 15) | vk << 16 };
+  return !pthread_create(&t, NULL, hotkey_loop, &keys[nkeys++]);
 }
 
 int UnregisterHotKey(long hwnd, int id) {
   for (int i = 0; i < nkeys; i++) if (keys[i].hwnd == hwnd && keys[i].id == id) {
-    XUngrabKey(dpy, keys[i].code, keys[i].mask, DefaultRootWindow(dpy));
-    XFlush(dpy);
-    keys[i] = keys[--nkeys];
-    return 1;
+    XUngrabKey(keys[i].d, keys[i].code, keys[i].mask, DefaultRootWindow(keys[i].d));
+    XFlush(keys[i].d);
+    return !(keys[i].hwnd = 0);
   }
   return 0;
 }

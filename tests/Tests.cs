@@ -1,5 +1,5 @@
-// The jobs' checks, through the agent's classes as Program joins them, with the stand-ins of tests/run.
-// Under Mono a balloon's window is named by its text.
+// The jobs' checks through the agent as Program joins it, with tests/run's stand-ins. Under Mono a
+// balloon's window is named by its text.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -102,7 +102,8 @@ static class Tests {
 
     W(T + "/b/config.ini", "relay=" + Relay + "\nkey=" + c.Key);
     Sh("mono bin/Ralrero.exe --config " + T + "/b/config.ini &>/dev/null &");
-    Is(Balloon("e_room_full") && Wait(() => Read(T + "/b/agent.log").Contains("Hotkey already registered")), "9/11 taken");
+    Is(Balloon("e_room_full"), "11 room_full");
+    Is(Wait(() => Read(T + "/b/agent.log").Contains("Hotkey already registered")), "9 hotkey taken");
 
     bool on = Installer.AutostartOn();
     Click("autostart");
@@ -137,7 +138,7 @@ static class Tests {
     Sh("node stubs/publish.js tests/bin/Ralrero.exe 1.0.1 " + d + "site; node stubs/relay.js 8772 --min-version 1.0.1 --site " + d + "site &>/dev/null & sleep 1; mono " + d + "Ralrero.exe --config " + d + "config.ini &>/dev/null &");
     Is(Balloon("upgrade_needed") && Balloon("updated") && Sh("cmp " + d + "Ralrero.exe tests/bin/Ralrero.exe && ls " + d) == "Ralrero.exe\nagent.log\nconfig.ini\nsite\n", "11/14 upgrade");
 
-    string h = "HOME=" + T + "/h ", exe = T + "/h/.local/share/Programs/Ralrero/Ralrero.exe", reg = "grep -rl Programs/Ralrero " + T + "/h/.mono";
+    string h = "export HOME=" + T + "/h; ", exe = T + "/h/.local/share/Programs/Ralrero/Ralrero.exe", reg = "grep -rl Programs/Ralrero " + T + "/h/.mono";
     W(T + "/h/.config/Ralrero/config.ini", "relay=" + Relay);
     Sh(h + "mono bin/Ralrero.exe &>/dev/null");
     Is(code == 0 && File.Exists(exe) && Sh(reg).Split('\n').Length == 3 && Balloon("running"), "2 install");
