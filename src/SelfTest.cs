@@ -59,7 +59,7 @@ namespace Ralrero {
 
         // Replay window semantics: an id is accepted once; a stale ts is refused.
         var guard = new ReplayGuard();
-        Double now = ReplayGuard.NowMs();
+        double now = ReplayGuard.NowMs();
         ok(guard.Accept("aaaaaaaa", now, now) && !guard.Accept("aaaaaaaa", now, now), "replay: same id rejected");
         // A timestamp 11 minutes older than now must be refused even for a fresh id.
         ok(!guard.Accept("bbbbbbbb", now - 11 * 60 * 1000, now), "replay: stale text rejected");
