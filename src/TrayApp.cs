@@ -253,7 +253,7 @@ namespace Ralrero {
       else { state = "ok"; text = Localizer.Translate("st_ok") + (link.Rtt >= 0 ? " · " + link.Rtt + " ms" : ""); }
 
       tray.Icon = IconFor(state);
-      var tip = "Ralrero: " + text;
+      var tip = App.Name + ": " + text;
       // NotifyIcon.Text on .NET Framework accepts at most 63 characters and throws when given
       // more, so longer text is cut.
       tray.Text = tip.Length > 63 ? tip.Substring(0, 63) : tip;
