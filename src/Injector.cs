@@ -67,7 +67,7 @@ namespace Ralrero {
       if (QueryFullProcessImageName(h, 0, sb, ref size)) app = Path.GetFileNameWithoutExtension(sb.ToString());
       bool elevated = Elevated(h);
       CloseHandle(h);
-      foreach (int vk in new[] { 0x10, 0x11, 0x12, 0x5B, 0x5C }) if ((GetAsyncKeyState(vk) & 0x8000) != 0) return InjectResult.Fail("modifiers", app);
+      foreach (int vk in new[] { VK_SHIFT, VK_CONTROL, 0x12, 0x5B, 0x5C }) if ((GetAsyncKeyState(vk) & 0x8000) != 0) return InjectResult.Fail("modifiers", app);
       if (elevated && !Elevated(GetCurrentProcess())) return InjectResult.Fail("elevated", app);
 
       text = Normalize(text);
