@@ -1,5 +1,5 @@
 // The jobs' checks through the agent as Program joins it, with tests/run's stand-ins. Under Mono a
-// balloon's window is named by its text.
+// balloon's window is named by its text; it is polled often, as one may close soon after it opens.
 using System;
 using System.Diagnostics;
 using System.IO;
@@ -24,7 +24,7 @@ static class Tests {
     var o = p.StandardOutput.ReadToEnd(); p.WaitForExit(); code = p.ExitCode; return o;
   }
   static string Phone(string key, string input) { return Sh("(" + input + ") | timeout 20 node stubs/phone.js " + key + Relay); }
-  static bool Balloon(string key) { return Wait(() => Sh("xdotool search --name '" + Localizer.Translate(key).Split('{')[0] + "'") != ""); }
+  static bool Balloon(string key) { return Sh("until xdotool search --name '" + Localizer.Translate(key).Split('{')[0] + "' 2>/dev/null || ((SECONDS>20)); do sleep .02; done") != ""; }
   static string Read(string f) { var s = File.Exists(f) ? File.ReadAllText(f) : ""; if (f.EndsWith("typed")) File.Delete(f); return s; }
   static void W(string f, string s) { Directory.CreateDirectory(Path.GetDirectoryName(f)); File.WriteAllText(f, s); }
   static object F(string field) { return typeof(TrayApp).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(a); }
